@@ -1,0 +1,9 @@
+namespace StrawWeightPlugin
+{
+    /// <summary>
+    /// Holds no settings.
+    /// </summary>
+    public class StrawWeightDeviceSettings
+    {
+    }
+}
