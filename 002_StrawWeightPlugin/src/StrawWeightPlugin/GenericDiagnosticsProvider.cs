@@ -4,17 +4,17 @@ using System.Linq;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using HM.Alta;
-using HM.Alta.Setup;
-using HM.Alta.ViewModels;
+using ELBELIA.Alta;
+using ELBELIA.Alta.Setup;
+using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.InputOutputs.Feeders;
-using HM.Plugins;
-using HM.Plugins.Services;
+using ELBELIA.Plugins;
+using ELBELIA.Plugins.Services;
 using Mvvm.Overlay.Notification;
 
 namespace StrawWeightPlugin
@@ -187,7 +187,7 @@ namespace StrawWeightPlugin
                 _gg = hm800;
                 _applicationServices = applicationServices;
                 Command = new RelayCommand(ChangeGleanState, CanChangeGleanState);
-                DisplayName = HM.Alta.Properties.Resource.___Enter_Glean__;
+                DisplayName = ELBELIA.Alta.Properties.Resource.___Enter_Glean__;
                 _gg.GleanStarted += OnGleanStarted;
                 _gg.GleanStopped += OnGleanStopped;
             }
@@ -201,10 +201,10 @@ namespace StrawWeightPlugin
             {
                 if (_gg.IsGleanModeActive)
                 {
-                    DisplayName = DisplayName = HM.Alta.Properties.Resource.___Exit_Glean__;
+                    DisplayName = DisplayName = ELBELIA.Alta.Properties.Resource.___Exit_Glean__;
                     return;
                 }
-                DisplayName = DisplayName = HM.Alta.Properties.Resource.___Enter_Glean__;
+                DisplayName = DisplayName = ELBELIA.Alta.Properties.Resource.___Enter_Glean__;
             }
 
             private void OnGleanStarted(object sender, EventArgs e)
@@ -250,7 +250,7 @@ namespace StrawWeightPlugin
                     }
                     catch (Exception e)
                     {
-                        ToastNotification.SendError(e.Message, HM.Alta.Properties.Resource.Failed_to_enter_glean_mode);
+                        ToastNotification.SendError(e.Message, ELBELIA.Alta.Properties.Resource.Failed_to_enter_glean_mode);
                     }
                 }
                 else
@@ -264,11 +264,11 @@ namespace StrawWeightPlugin
                     }
                     catch (Exception e)
                     {
-                        ToastNotification.SendError(e.Message, HM.Alta.Properties.Resource.Failed_to_exit_glean_mode);
+                        ToastNotification.SendError(e.Message, ELBELIA.Alta.Properties.Resource.Failed_to_exit_glean_mode);
                     }
                 }
                 IsBusy = false;
-                DisplayName = _gg.IsGleanModeActive ? HM.Alta.Properties.Resource.___Exit_Glean__ : HM.Alta.Properties.Resource.___Enter_Glean__;
+                DisplayName = _gg.IsGleanModeActive ? ELBELIA.Alta.Properties.Resource.___Exit_Glean__ : ELBELIA.Alta.Properties.Resource.___Enter_Glean__;
                 (Command as RelayCommand)?.RaiseCanExecuteChanged();
                 _applicationServices.InvalidateCommandManager();
             }
@@ -284,7 +284,7 @@ namespace StrawWeightPlugin
                 _gg = hm800;
                 _appServices = appServices;
                 Command = new RelayCommand(PerformTare, CanPerformTare);
-                DisplayName = HM.Alta.Properties.Resource.Tare;
+                DisplayName = ELBELIA.Alta.Properties.Resource.Tare;
             }
 
             /// <summary>
@@ -316,7 +316,7 @@ namespace StrawWeightPlugin
                 {
                     // The overlay is hidden after the tare whether it succeeded or failed, because
                     // errors are caught inside the task.
-                    var pleaseWaitTaring = Mvvm.Overlay.ProgressOverlayMessage.Show(HM.Alta.Properties.Resource.Cal_TaringTransitionMessage, true);
+                    var pleaseWaitTaring = Mvvm.Overlay.ProgressOverlayMessage.Show(ELBELIA.Alta.Properties.Resource.Cal_TaringTransitionMessage, true);
                     if (_gg.IsDiagnosticsEnabled && gateway == null) 
                     {
                         _gg.DisableDiagnostics();
@@ -337,7 +337,7 @@ namespace StrawWeightPlugin
                     catch (Exception e)
                     {
                         _gg.Logger.Error(e.Message, e);
-                        UserNotification.SendError(e.Message, HM.Alta.Properties.Resource.CalibrationViewModel_Tare_Tare_Error);
+                        UserNotification.SendError(e.Message, ELBELIA.Alta.Properties.Resource.CalibrationViewModel_Tare_Tare_Error);
                     }
                     pleaseWaitTaring.RequestHide(Mvvm.Overlay.OverlayMessageResult.Unspecified);
                 });

@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 
-using HM.Alta.Views;
+using ELBELIA.Alta.Views;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Calibration;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Calibration;
-using HM.Plugins;
+using ELBELIA.Plugins;
 
 using JS.Common.Logging;
 
@@ -46,7 +46,7 @@ namespace StrawWeightPlugin
                 }
                 _calibrators = new List<ICalibrator>();
                 // Any other gauge type gives an empty list, not null.
-                if (_grainGage.GrainGageType == GrainGageType.StrawWeight)
+                if (_grainGage.GrainGageType == GrainGageType.StrawWeigher)
                 {
                     _calibrators.Add(new GatewaySlopeAndMotionCalibrator(_grainGage));
                 }

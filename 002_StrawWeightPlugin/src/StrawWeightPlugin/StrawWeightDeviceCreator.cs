@@ -5,12 +5,12 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Mvvm.Overlay.Notification;
 
-using HM.Alta.Messaging;
+using ELBELIA.Alta.Messaging;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
-using HM.Plugins;
-using HM.Plugins.Services;
-using HM.Alta.Views;
+using ELBELIA.Plugins;
+using ELBELIA.Plugins.Services;
+using ELBELIA.Alta.Views;
 
 using JS.Common.Logging;
 

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 
-using HM.Alta.Setup;
-using HM.Alta.ViewModels.Setup;
+using ELBELIA.Alta.Setup;
+using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG;
-using HM.Plugins;
-using HM.Alta.Views;
+using ELBELIA.Plugins;
+using ELBELIA.Alta.Views;
 
 using JS.Common.Logging;
 

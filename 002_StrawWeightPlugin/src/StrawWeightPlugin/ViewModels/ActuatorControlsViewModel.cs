@@ -10,8 +10,8 @@ namespace StrawWeightPlugin.ViewModels
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.Command;
 
-    using HM.Alta;
-    using HM.Alta.Properties;
+    using ELBELIA.Alta;
+    using ELBELIA.Alta.Properties;
     using ELBELIA.Devices;
     using ELBELIA.Devices.Actuators;
     using ELBELIA.Devices.Commands;
@@ -124,6 +124,11 @@ namespace StrawWeightPlugin.ViewModels
 
         private void OnStateChanged(object sender, ActuatorStateChangedEventArgs e)
         {
+            Invalidate();
+        }
+
+        private void Invalidate()
+        {
             // StateChanged may be raised off the UI thread; requery is posted to the dispatcher.
             Application.Current.BeginInvokeOnUI(CommandManager.InvalidateRequerySuggested);
         }
@@ -186,7 +191,7 @@ namespace StrawWeightPlugin.ViewModels
                             // Blocks with -1 as the timeout argument until the command result is
                             // available.
                             var command = CommandHandler.WaitOnResult(result, true, -1);
-                            if (command == CommandHandlerWaitResult.Complete && result.Exception == null)
+                            if (command == CommandHandlerWaitResult.Succeeded && result.Exception == null)
                             {
                                 // The command reported success, but a pending flag left set means
                                 // the device never finished; the flag is cleared so the buttons
@@ -205,7 +210,7 @@ namespace StrawWeightPlugin.ViewModels
                                 return;
                             }
 
-                            // Reached on any non-Complete result or on Complete with an exception;
+                            // Reached on any non-Succeeded result or on Succeeded with an exception;
                             // the reason shown is the exception message, else the wait result
                             // name.
                             _plotCollector.Logger.Warn($"Actuator command failed: {command}", result.Exception);

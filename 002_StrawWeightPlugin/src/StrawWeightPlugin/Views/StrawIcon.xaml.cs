@@ -2,7 +2,7 @@ namespace StrawWeightPlugin.Views
 {
     using System.Windows.Controls;
 
-    using HM.Alta.Views;
+    using ELBELIA.Alta.Views;
 
     /// <summary>
     /// Interaction logic for StrawIcon.xaml
