@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using ELBELIA.Devices.VCG;
+using Mvvm.Overlay.Notification;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace StrawWeight.Tests
+{
+    /// <summary>Does the host's part: an enabled parent grain gauge and a straw weight device attached to it.</summary>
+    internal sealed class Rig
+    {
+        public Rig(bool attach = true, Action<StrawWeightDevice> before = null)
+        {
+            NotificationLog.Clear();
+            Parent = new H2GrainGage(Root, Root);
+            Parent.Enable();
+            Device = new StrawWeightDevice(Root, Root) { EnableOnAttach = true };
+            before?.Invoke(Device);
+            if (attach)
+            {
+                Device.Enable();
+                Device.AttachToCollector(Parent);
+            }
+        }
+
+        public string Root { get; } = Path.Combine(Path.GetTempPath(), "strawweight-" + Guid.NewGuid().ToString("N"));
+
+        public H2GrainGage Parent { get; }
+
+        public StrawWeightDevice Device { get; }
+
+        public IReadOnlyList<string> Sent => Parent.CommandProcessor.Sent;
+
+        public void Collect()
+        {
+            Device.VcgCommands.Heartbeat.ReportNodeState(NodeState.Operational);
+            Parent.StartCollection();
+        }
+
+        public static void Until(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < timeoutMs, "condition not met in time");
+                Thread.Sleep(20);
+            }
+        }
+    }
+}
