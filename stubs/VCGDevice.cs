@@ -499,7 +499,7 @@ namespace ELBELIA.Devices.VCG
         {
             if (results.Count > 0)
             {
-                UserNotification.SendWarning(string.Join(Environment.NewLine, results), $"{DisplayName} script validation");
+                UserNotification.SendWarning(string.Join("; ", results), $"{DisplayName} script validation");
             }
         }
 

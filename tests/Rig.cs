@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using ELBELIA.Devices.VCG;
 using Mvvm.Overlay.Notification;
 using Xunit;
@@ -41,6 +42,9 @@ namespace StrawWeight.Tests
             Device.VcgCommands.Heartbeat.ReportNodeState(NodeState.Operational);
             Parent.StartCollection();
         }
+
+        /// <summary>Runs a call that blocks on a thread of its own, so it does not wait for a pool thread.</summary>
+        public static Task Start(Action action) => Task.Factory.StartNew(action, TaskCreationOptions.LongRunning);
 
         public static void Until(Func<bool> condition, int timeoutMs = 5000)
         {
