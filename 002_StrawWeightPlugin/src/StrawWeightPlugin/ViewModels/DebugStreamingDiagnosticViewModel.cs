@@ -15,7 +15,7 @@ namespace StrawWeightPlugin.ViewModels
         #region Constants
 
         /// <summary>
-        /// Character cap meant for ConsoleText.
+        /// Character cap for ConsoleText.
         /// </summary>
         private const int MaxBufferSize = 10000;
 
@@ -34,6 +34,7 @@ namespace StrawWeightPlugin.ViewModels
         public DebugStreamingDiagnosticViewModel(Tpdo4Command module)
         {
             _module = module;
+            _module.DebugStreamDataReceived += ModuleOnDebugStreamDataReceived;
             // Fills the buffer once at construction.
             UpdateBuffer();
         }
@@ -63,10 +64,11 @@ namespace StrawWeightPlugin.ViewModels
         public override void Cleanup()
         {
             base.Cleanup();
+            _module.DebugStreamDataReceived -= ModuleOnDebugStreamDataReceived;
         }
 
         /// <summary>
-        /// No subscription to this handler exists in this class.
+        /// Refreshes the buffer each time the module receives debug bytes.
         /// </summary>
         private void ModuleOnDebugStreamDataReceived(object sender, byte[] bytes)
         {
@@ -75,6 +77,8 @@ namespace StrawWeightPlugin.ViewModels
 
         private void UpdateBuffer()
         {
+            string text = _module.DebugText;
+            ConsoleText = text.Length > MaxBufferSize ? text.Substring(text.Length - MaxBufferSize) : text;
         }
 
         #endregion Methods
