@@ -51,10 +51,7 @@ namespace ELBELIA.Devices.Commands
 
         public CommandProcessor(ICanPort canPort)
         {
-            CanPort = canPort;
         }
-
-        public ICanPort CanPort { get; }
 
         public bool IsEnabled { get; private set; }
 

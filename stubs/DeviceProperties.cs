@@ -42,10 +42,7 @@ namespace ELBELIA.Devices.DeviceProperties
     {
         public DiagnosticLogger(string fileName)
         {
-            FileName = fileName;
         }
-
-        public string FileName { get; }
     }
 
     public interface IPropertyValueValidator
@@ -82,10 +79,7 @@ namespace ELBELIA.Devices.DeviceProperties
     {
         public DevicePropertyUnits(Unit unit)
         {
-            Unit = unit;
         }
-
-        public Unit Unit { get; }
     }
 
     public class DevicePropertyMetadata
@@ -103,12 +97,9 @@ namespace ELBELIA.Devices.DeviceProperties
         public DevicePropertyValueMetadata(IPropertyValueValidator validator, NumericValueFormatter formatter, DevicePropertyUnits units)
         {
             Validator = validator;
-            Units = units;
         }
 
         public IPropertyValueValidator Validator { get; }
-
-        public DevicePropertyUnits Units { get; }
     }
 
     public class DeviceProperty<T> : IDataSourceProperty
@@ -168,10 +159,6 @@ namespace ELBELIA.Devices.DeviceProperties
             : base(name, displayName, validator, value)
         {
         }
-
-        public string Description { get; set; }
-
-        public string Group { get; set; }
 
         public bool Advanced { get; set; }
 

@@ -204,7 +204,7 @@ namespace ELBELIA.Devices
     public class GrainMeasurementAggregator
     {
         private readonly Func<int> _currentPlot;
-        private readonly List<Measurement> _measurements = new List<Measurement>();
+        private readonly List<(string Name, int Number, int Observer, int Value)> _measurements = new List<(string, int, int, int)>();
 
         public GrainMeasurementAggregator(Func<int> currentPlot)
         {
@@ -213,16 +213,17 @@ namespace ELBELIA.Devices
 
         public int CurrentPlot => _currentPlot();
 
-        public IReadOnlyList<Measurement> Measurements
+        /// <summary>The data recorded: the property's name, the cycle or plot number, the observer and the value.</summary>
+        public IReadOnlyList<(string Name, int Number, int Observer, int Value)> Measurements
         {
             get { lock (_measurements) return _measurements.ToList(); }
         }
 
         /// <summary>Records a cycle's value and sets it on the property.</summary>
-        public void AddCycleData(DeviceProperty<int> property, int cycle, int observer, int value) => Add(property, "cycle", cycle, observer, value);
+        public void AddCycleData(DeviceProperty<int> property, int cycle, int observer, int value) => Add(property, cycle, observer, value);
 
         /// <summary>Records a plot's value and sets it on the property.</summary>
-        public void AddPlotData(DeviceProperty<int> property, int plot, int observer, int value) => Add(property, "plot", plot, observer, value);
+        public void AddPlotData(DeviceProperty<int> property, int plot, int observer, int value) => Add(property, plot, observer, value);
 
         public void Reset(int observer)
         {
@@ -234,32 +235,10 @@ namespace ELBELIA.Devices
             lock (_measurements) _measurements.Clear();
         }
 
-        private void Add(DeviceProperty<int> property, string kind, int number, int observer, int value)
+        private void Add(DeviceProperty<int> property, int number, int observer, int value)
         {
             property.SetValue(value);
-            lock (_measurements) _measurements.Add(new Measurement(property.Name, kind, number, observer, value));
-        }
-
-        public class Measurement
-        {
-            public Measurement(string name, string kind, int number, int observer, int value)
-            {
-                Name = name;
-                Kind = kind;
-                Number = number;
-                Observer = observer;
-                Value = value;
-            }
-
-            public string Name { get; }
-
-            public string Kind { get; }
-
-            public int Number { get; }
-
-            public int Observer { get; }
-
-            public int Value { get; }
+            lock (_measurements) _measurements.Add((property.Name, number, observer, value));
         }
     }
 }

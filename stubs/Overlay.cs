@@ -21,16 +21,11 @@ namespace Mvvm.Overlay
     {
         public static ProgressOverlayMessage Show(string message, bool indeterminate)
         {
-            NotificationLog.Add("Progress", message, "");
+            NotificationLog.Add("Progress", message, "Please wait");
             return new ProgressOverlayMessage();
         }
 
-        public bool IsHidden { get; private set; }
-
-        public void RequestHide(OverlayMessageResult result)
-        {
-            IsHidden = true;
-        }
+        public void RequestHide(OverlayMessageResult result) => NotificationLog.Add("Progress", "hidden", result.ToString());
     }
 }
 

@@ -488,7 +488,7 @@ namespace ELBELIA.Devices.VCG
         protected DeviceSetting<T> RegisterSetting<T>(string name, string displayName, string description, string group, string category, string helpUrl, bool advanced,
             IPropertyValueValidator validator, NumericValueFormatter formatter, DevicePropertyUnits units)
         {
-            var setting = new DeviceSetting<T>(name, displayName, validator) { Description = description, Group = group, Advanced = advanced };
+            var setting = new DeviceSetting<T>(name, displayName, validator) { Advanced = advanced };
             setting.ValueChanged += (sender, e) => SettingsChanged?.Invoke(this, EventArgs.Empty);
             _settings.Add(setting);
             return setting;
