@@ -18,16 +18,17 @@ namespace ELBELIA.Devices.Firmware
     /// <summary>The firmware version of a module; a version that was never reported meets any requirement.</summary>
     public class FirmwareInfo
     {
-        private Version _reportedVersion;
         private Version _version;
 
         /// <summary>Entry point: the version the module reports.</summary>
-        public void ReportVersion(Version version) => _version = _reportedVersion = version;
+        public void ReportVersion(Version version) => _version = version;
 
-        /// <summary>Drops the cached version; the next read takes the module's again.</summary>
-        public void InvalidateVersion() => _version = null;
+        /// <summary>The stand-in caches nothing: every read takes the version the module reported.</summary>
+        public void InvalidateVersion()
+        {
+        }
 
-        internal Version Read() => _version ?? (_version = _reportedVersion);
+        internal Version Read() => _version;
     }
 
     public interface IFirmwareInstaller
@@ -44,7 +45,6 @@ namespace ELBELIA.Devices.Firmware
     {
         private readonly VCGDevice _device;
         private readonly Version _requirement;
-        private readonly List<string> _searchPaths = new List<string>();
 
         public VCGFirmwareInstaller(VCGDevice device, Version requirement)
         {
@@ -54,7 +54,10 @@ namespace ELBELIA.Devices.Firmware
 
         public bool SupportActuatorModules { get; set; }
 
-        public void AddSearchPath(string path) => _searchPaths.Add(path);
+        /// <summary>No firmware is installed by the stand-in, so the path is not searched.</summary>
+        public void AddSearchPath(string path)
+        {
+        }
 
         /// <summary>Adds each hardware module older than the requirement to the list, and throws when there is one.</summary>
         public override void ValidateFirmwareVersionRequirement(List<IDeviceModule> outdatedModules, int timeoutMs)

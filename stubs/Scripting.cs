@@ -102,7 +102,6 @@ namespace ELBELIA.Devices.Scripting
     public class DeviceScriptRunner
     {
         private readonly Dictionary<string, string> _scripts = new Dictionary<string, string>();
-        private readonly List<Assembly> _assemblies = new List<Assembly>();
         private readonly ILogger _logger;
 
         public DeviceScriptRunner(string name)
@@ -112,7 +111,10 @@ namespace ELBELIA.Devices.Scripting
 
         public List<string> Header { get; } = new List<string>();
 
-        public void LoadAssembly(Assembly assembly) => _assemblies.Add(assembly);
+        /// <summary>Scripts are not interpreted here, so the assembly is not loaded into an engine.</summary>
+        public void LoadAssembly(Assembly assembly)
+        {
+        }
 
         public void LoadCycleScriptFromFile(CycleScriptType scriptType, int observer, string path) => Load($"{scriptType} {observer}", path);
 
