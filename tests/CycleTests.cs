@@ -18,7 +18,7 @@ namespace StrawWeight.Tests
         private static readonly string[] RequiredScripts = { "Plot.py", "Initialization.py", "CollectionSetup.py", "Tare.py" };
 
         [Fact]
-        public void EnterPressRunsOneCycleUnderTheEvacuationLock()
+        public void EnterPressRunsOneCycleUnderTheEvacuationLockWithOrWithoutEnableOnAttach()
         {
             var rig = Collecting();
             rig.Device.HandleEnterPress();
@@ -29,6 +29,15 @@ namespace StrawWeight.Tests
             Rig.Until(() => rig.Sent.Contains("Lock None"));
             Assert.Equal(new[] { "Lock NoEvacDuringCycle", "CycleManual", "Open Air", "Lock None" }, rig.Sent.SkipWhile(s => !s.StartsWith("Lock")));
             Rig.Until(() => !rig.Device.VcgCommands.H2StateInfo.RequestEvacConfirmation());
+
+            var unattached = new Rig(before: d => d.EnableOnAttach = false);
+            unattached.Collect();
+            unattached.Device.StartCollection();
+            unattached.Device.HandleEnterPress();
+            Rig.Until(() => unattached.Sent.Contains("CycleManual"));
+            RunPlot(unattached, 1.5);
+            Rig.Until(() => unattached.Sent.Contains("Lock None"));
+            Assert.Equal(1, unattached.Device.CurrentPlot);
         }
 
         [Fact]
@@ -69,11 +78,17 @@ namespace StrawWeight.Tests
         public void SecondPressIsPostponedUntilTheFirstPlotCompletes()
         {
             var rig = Collecting();
-            rig.Device.HandleEnterPress();
-            Rig.Until(() => rig.Sent.Contains("CycleManual"));
-            var second = Rig.Start(() => rig.Device.HandleEnterPress());
+            var pool = Rig.HoldThreadPool();
+            var second = Rig.Start(() =>
+            {
+                rig.Device.HandleEnterPress();
+                rig.Device.HandleEnterPress();
+            });
             Rig.Until(() => NotificationLog.Shown.Any(s => s.Contains("Cycle Request Postponed")));
+            pool.Set();
+            Rig.Until(() => rig.Sent.Contains("CycleManual"));
             Assert.False(second.IsCompleted);
+            Assert.Equal(1, rig.Device.CurrentPlot);
             RunPlot(rig, 1);
             Assert.True(second.Wait(5000));
             Rig.Until(() => rig.Device.CurrentPlot == 2);

@@ -46,6 +46,24 @@ namespace StrawWeight.Tests
         /// <summary>Runs a call that blocks on a thread of its own, so it does not wait for a pool thread.</summary>
         public static Task Start(Action action) => Task.Factory.StartNew(action, TaskCreationOptions.LongRunning);
 
+        /// <summary>Keeps every pool thread busy until the returned event is set, so a task queued meanwhile does not start.</summary>
+        public static ManualResetEventSlim HoldThreadPool()
+        {
+            var hold = new ManualResetEventSlim();
+            int started = 0, queued = 0;
+            do
+            {
+                queued++;
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    Interlocked.Increment(ref started);
+                    hold.Wait();
+                });
+            }
+            while (SpinWait.SpinUntil(() => started == queued, 100));
+            return hold;
+        }
+
         public static void Until(Func<bool> condition, int timeoutMs = 5000)
         {
             var watch = Stopwatch.StartNew();

@@ -389,38 +389,49 @@ namespace StrawWeight
 
             if (CollectionEnabled && !IsCycling)
             {
+                // The flag is raised before Task.Run, so a second press that arrives before the
+                // task starts waits in the loop above.
+                _strawWeightIsProcessing = true;
                 Task.Run(async () =>
                 {
-                    // The flag is raised inside the task, not before Task.Run. A second press that
-                    // arrives before the task starts can pass the wait loop above.
-                    _strawWeightIsProcessing = true;
-                    // The delay comes from CycleStartDelay, which is held to 0..20000 ms. For
-                    // example, 3000 delays the cycle by three seconds before the plot number
-                    // advances.
-                    if (CycleStartDelay.Value > 0)
+                    try
                     {
-                        Logger.Error($"Awaiting cycle start delay {CycleStartDelay.Value}");
-                        await Task.Delay(CycleStartDelay.Value);
-                    }
-                    CurrentPlot = CurrentPlot + 1;
+                        // The delay comes from CycleStartDelay, which is held to 0..20000 ms. For
+                        // example, 3000 delays the cycle by three seconds before the plot number
+                        // advances.
+                        if (CycleStartDelay.Value > 0)
+                        {
+                            Logger.Error($"Awaiting cycle start delay {CycleStartDelay.Value}");
+                            await Task.Delay(CycleStartDelay.Value);
+                        }
+                        CurrentPlot = CurrentPlot + 1;
 
-                    // While this flag is true, EvacLockMessageConfirmation marks every evacuation
-                    // confirmation request as handled. The flag is set before the lock is sent so
-                    // no request slips through in between.
-                    _evacLockEnabled = true;
-                    Logger.Debug("Locking evac");
-                    VcgCommands.H2ControlCommands.Lock(CycleLock.NoEvacDuringCycle);
-                    Cycle();
-                    Logger.Debug("Awaiting cycle script completion");
-                    // OnPlotCompleted signals this event only when EnableOnAttach is true.
-                    // Otherwise this wait does not end, and the evac lock is never removed.
-                    _cycleScriptCompleteEvent.WaitOne();
-                    // The air diverter's Open verb is shown as "On". The diverter is switched on
-                    // after the cycle script finishes and before evacuation is unlocked.
-                    _airDiverter?.Open();
-                    Logger.Debug("Removing evac lock");
-                    VcgCommands.H2ControlCommands.Lock(CycleLock.None);
-                    _evacLockEnabled = false;
+                        // While this flag is true, EvacLockMessageConfirmation marks every evacuation
+                        // confirmation request as handled. The flag is set before the lock is sent so
+                        // no request slips through in between.
+                        _evacLockEnabled = true;
+                        Logger.Debug("Locking evac");
+                        VcgCommands.H2ControlCommands.Lock(CycleLock.NoEvacDuringCycle);
+                        Cycle();
+                        Logger.Debug("Awaiting cycle script completion");
+                        // OnPlotCompleted signals this event while the evac lock flag is set.
+                        _cycleScriptCompleteEvent.WaitOne();
+                        // The air diverter's Open verb is shown as "On". The diverter is switched on
+                        // after the cycle script finishes and before evacuation is unlocked.
+                        _airDiverter?.Open();
+                    }
+                    catch (Exception e)
+                    {
+                        // No plot completes after a failed cycle, so the busy flag is cleared here.
+                        Logger.Error(e.Message, e);
+                        _strawWeightIsProcessing = false;
+                    }
+                    finally
+                    {
+                        Logger.Debug("Removing evac lock");
+                        VcgCommands.H2ControlCommands.Lock(CycleLock.None);
+                        _evacLockEnabled = false;
+                    }
                 });
             }
         }
@@ -598,9 +609,9 @@ namespace StrawWeight
             var observer = e.Observer;
 
             bool isFlush = e.IsFlush;
-            // When attached, HandleEnterPress has already incremented CurrentPlot. Incrementing
-            // here as well would skip a plot number.
-            if (!EnableOnAttach) // if attached, it happens automatically on cycle complete
+            // When attached, or during a cycle request, HandleEnterPress has already incremented
+            // CurrentPlot. Incrementing here as well would skip a plot number.
+            if (!EnableOnAttach && !_evacLockEnabled) // if attached, it happens automatically on cycle complete
             {
                 CurrentPlot++;
             }
@@ -667,7 +678,8 @@ namespace StrawWeight
         protected override void OnPlotCompleted(int observer, int currentCycle)
         {
             base.OnPlotCompleted(observer, currentCycle);
-            if (EnableOnAttach)
+            // A cycle request holds the evac lock flag while it waits on this event.
+            if (EnableOnAttach || _evacLockEnabled)
             {
                 _cycleScriptCompleteEvent.Set();
             }
