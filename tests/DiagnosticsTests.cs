@@ -100,6 +100,7 @@ namespace StrawWeight.Tests
             var viewModel = new ActuatorControlsViewModel(rig.Parent, actuators, new ApplicationServiceProvider());
             Assert.Equal(actuators.Skip(1), viewModel.Actuators.Select(a => a.Actuator));
 
+            Assert.False(viewModel.OpenActuatorCommand.CanExecute(null) || viewModel.CloseActuatorCommand.CanExecute(null));
             var belt = actuators[1];
             Assert.True(viewModel.OpenActuatorCommand.CanExecute(belt) && viewModel.CloseActuatorCommand.CanExecute(belt));
             rig.Parent.VcgCommands.H2StateInfo.ReportCycleStart();

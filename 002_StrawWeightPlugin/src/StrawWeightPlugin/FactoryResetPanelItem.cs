@@ -85,12 +85,12 @@ namespace StrawWeightPlugin
 							   H2.VcgCommands.Heartbeat.SuppressHeartbeatTimeout = true;
 							   try
 							   {
-								   // Waits up to 5000 ms for the reset. A reported exception is
-								   // only logged, and the refresh and save still go ahead.
+								   // Waits up to 5000 ms for the reset. A reported exception skips
+								   // the refresh and save and is shown below.
 								   var result = H2.ResetSettings(null).Wait(true, 5000);
 								   if(result.Exception != null)
 								   {
-									   Logger.Error(result.Exception.Message, result.Exception);
+									   throw new DeviceCommandException(result.Exception.Message, result.Exception);
 								   }
 								   // Waits up to 2500 ms for the node to come back in
 								   // PreOperational before settings are read back and stored.

@@ -311,6 +311,7 @@ namespace StrawWeightPlugin
                 IsBusy = true;
 
                 var gateway = _gg as H2GrainGage;
+                var diagnosticsDisabled = false;
 
                 await Task.Run(() =>
                 {
@@ -320,6 +321,7 @@ namespace StrawWeightPlugin
                     if (_gg.IsDiagnosticsEnabled && gateway == null) 
                     {
                         _gg.DisableDiagnostics();
+                        diagnosticsDisabled = true;
                     }
                     try
                     {
@@ -343,8 +345,8 @@ namespace StrawWeightPlugin
                 });
                 try
                 {
-                    // only enable diagnostics if the gateway didn't need it on
-                    if (gateway == null)
+                    // only enable diagnostics again if the tare switched them off
+                    if (diagnosticsDisabled)
                     {
                         _gg.EnableDiagnostics();
                     }

@@ -172,6 +172,7 @@ namespace StrawWeightPlugin
                 DiagnosticsProvider = null;
             }
             SettingsProvider?.Cleanup();
+            (HarvestServices as StrawWeightHarvestServices)?.Cleanup();
             _device.Enabled -= OnDeviceEnabled;
             _device.SettingsSaved -= OnSettingsSaved;
             _device.Disabled -= OnDeviceDisabled;

@@ -29,8 +29,8 @@ namespace StrawWeightPlugin
             Logger = configuration.ApplicationServiceProvider.GetLogger(nameof(StrawWeightHarvestServices));
             Button = new ToggleStrawWeighGleanButton(device, Logger);
             HarvestButtons = new[] { Button };
-            // These are static and host-wide subscriptions that are never removed here, so this
-            // instance stays alive for the host's lifetime.
+            // These are static and host-wide subscriptions; Cleanup removes them when the plugin is
+            // destroyed.
             ButtonIconConverter.FindCustomIcon += OnProvideCustomIcon;
             CycleButton = configuration.ApplicationServiceProvider.GetService<ICycleButtonStateMachine>();
             CycleButton.PreviewClick += OnCycleButtonClicked;
@@ -59,6 +59,12 @@ namespace StrawWeightPlugin
         }
 
         public ICycleButtonStateMachine CycleButton { get; }
+
+        public void Cleanup()
+        {
+            ButtonIconConverter.FindCustomIcon -= OnProvideCustomIcon;
+            CycleButton.PreviewClick -= OnCycleButtonClicked;
+        }
 
         public ToggleStrawWeighGleanButton Button { get; }
 

@@ -1,5 +1,7 @@
+using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
+using Mvvm.Overlay.Notification;
 using StrawWeight;
 using ELBELIA.Devices;
 using ELBELIA.Devices.VCG;
@@ -82,6 +84,12 @@ namespace StrawWeightPlugin
                              }
 
                              Logger.Info($"Finished straw button toggle {stopwatch.ElapsedMilliseconds} ms");
+                         }
+                         catch(Exception e)
+                         {
+                             // Nothing observes this task, so a failed toggle is logged and shown here.
+                             Logger.Error(e.Message, e);
+                             ToastNotification.SendError(e.Message, "Straw glean toggle failed");
                          }
                          finally
                          {

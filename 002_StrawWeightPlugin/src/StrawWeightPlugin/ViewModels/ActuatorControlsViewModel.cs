@@ -150,8 +150,8 @@ namespace StrawWeightPlugin.ViewModels
                 return false;
             }
 
-            // Throws if actuator is null, for example when the command parameter is not bound.
-            return !actuator.OpenPending && !actuator.ClosePending;
+            // False while actuator is null, for example when the command parameter is not bound yet.
+            return actuator != null && !actuator.OpenPending && !actuator.ClosePending;
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace StrawWeightPlugin.ViewModels
                 return false;
             }
 
-            return !obj.OpenPending && !obj.ClosePending;
+            return obj != null && !obj.OpenPending && !obj.ClosePending;
         }
 
         private void CloseActuator(IActuator obj)
