@@ -49,10 +49,11 @@ namespace StrawWeightPlugin
             // are then set from the worker thread.
             Task.Run(() =>
                      {
+                         var exiting = Device.IsGleanModeActive;
                          try
                          {
                              var stopwatch = Stopwatch.StartNew();
-                             if(Device.IsGleanModeActive)
+                             if(exiting)
                              {
                                  Logger.Info("Straw Exiting Glean mode");
                                  Device.ExitGlean();
@@ -89,7 +90,9 @@ namespace StrawWeightPlugin
                          {
                              // Nothing observes this task, so a failed toggle is logged and shown here.
                              Logger.Error(e.Message, e);
-                             ToastNotification.SendError(e.Message, "Straw glean toggle failed");
+                             ToastNotification.SendError(e.Message, exiting
+                                 ? ELBELIA.Alta.Properties.Resource.Failed_to_exit_glean_mode
+                                 : ELBELIA.Alta.Properties.Resource.Failed_to_enter_glean_mode);
                          }
                          finally
                          {
