@@ -138,7 +138,7 @@ namespace ELBELIA.Devices.DeviceProperties
             Value = value;
             if (!EqualityComparer<T>.Default.Equals(oldValue, value))
             {
-                ValueChanged?.Invoke(this, new DevicePropertyChangedEventArgs<T>(oldValue, value));
+                ValueChanged?.Invoke(this, new DevicePropertyChangedEventArgs<T>(value));
             }
 
             return true;
@@ -200,13 +200,10 @@ namespace ELBELIA.Devices
 {
     public class DevicePropertyChangedEventArgs<T> : EventArgs
     {
-        public DevicePropertyChangedEventArgs(T oldValue, T newValue)
+        public DevicePropertyChangedEventArgs(T newValue)
         {
-            OldValue = oldValue;
             NewValue = newValue;
         }
-
-        public T OldValue { get; }
 
         public T NewValue { get; }
     }
