@@ -43,7 +43,7 @@ namespace StrawWeight.Tests
         [Fact]
         public void EnterPressQueuesThePlotScriptAndSendsNoManualCycleWhileAFlushIsPending()
         {
-            var scripted = Collecting(d => WriteScripts(d, "Plot.py"));
+            var scripted = Collecting(d => Rig.WriteScripts(d, "Plot.py"));
             var flushing = Collecting(d => d.CollectionMode = CollectionMode.Automatic);
             flushing.Device.VcgCommands.H2StateInfo.FlushPending = true;
             foreach (var rig in new[] { scripted, flushing })
@@ -130,7 +130,7 @@ namespace StrawWeight.Tests
             Assert.Contains("Tare", plain.Sent);
             Assert.Equal(1, tared);
 
-            var scripted = new Rig(before: d => WriteScripts(d, "Tare.py"));
+            var scripted = new Rig(before: d => Rig.WriteScripts(d, "Tare.py"));
             scripted.Device.Tared += (sender, e) => tared++;
             scripted.Device.Tare();
             Assert.DoesNotContain("Tare", scripted.Sent);
@@ -183,7 +183,7 @@ namespace StrawWeight.Tests
             Assert.All(RequiredScripts, name => Assert.Contains(name, report));
             Assert.DoesNotContain("Glean", report);
 
-            var complete = new Rig(attach: false, before: d => WriteScripts(d, RequiredScripts));
+            var complete = new Rig(attach: false, before: d => Rig.WriteScripts(d, RequiredScripts));
             complete.Device.Enable();
             Assert.DoesNotContain(NotificationLog.Shown, s => s.Contains("script validation"));
         }
@@ -208,16 +208,6 @@ namespace StrawWeight.Tests
             rig.Device.VcgCommands.H2StateInfo.ReportPlotStart();
             rig.Device.VcgCommands.WeightSensor.ReportWeight(weight);
             rig.Device.VcgCommands.H2StateInfo.ReportPlotComplete();
-        }
-
-        private static void WriteScripts(StrawWeightDevice device, params string[] names)
-        {
-            string folder = Path.Combine(device.ConfigurationRoot, StrawWeightDevice.ScriptsFolderName);
-            Directory.CreateDirectory(folder);
-            foreach (string name in names)
-            {
-                File.WriteAllText(Path.Combine(folder, name), "# " + name);
-            }
         }
     }
 }

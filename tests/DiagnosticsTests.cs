@@ -51,7 +51,7 @@ namespace StrawWeight.Tests
         [Fact]
         public void TareButtonTaresWithDiagnosticsOffOutsideGleanAndShowsItsError()
         {
-            var rig = new Rig(before: d => WriteTareScript(d.ConfigurationRoot));
+            var rig = new Rig(before: d => Rig.WriteScripts(d, "Tare.py"));
             rig.Device.EnableDiagnostics();
             var states = new List<string>();
             rig.Device.Tared += (sender, e) => states.Add($"diagnostics {rig.Device.IsDiagnosticsEnabled}");
@@ -147,12 +147,6 @@ namespace StrawWeight.Tests
         {
             Rig.Start(() => button.Command.Execute(null)).Wait();
             Rig.Until(() => !button.IsBusy);
-        }
-
-        private static void WriteTareScript(string root)
-        {
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "Scripts"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(root, "Scripts", "Tare.py"), "tare()");
         }
     }
 }

@@ -43,6 +43,17 @@ namespace StrawWeight.Tests
             Parent.StartCollection();
         }
 
+        /// <summary>Writes the named scripts into the device's configuration Scripts folder.</summary>
+        public static void WriteScripts(StrawWeightDevice device, params string[] names)
+        {
+            string folder = Path.Combine(device.ConfigurationRoot, StrawWeightDevice.ScriptsFolderName);
+            Directory.CreateDirectory(folder);
+            foreach (string name in names)
+            {
+                File.WriteAllText(Path.Combine(folder, name), "# " + name);
+            }
+        }
+
         /// <summary>Runs a call that blocks on a thread of its own, so it does not wait for a pool thread.</summary>
         public static Task Start(Action action) => Task.Factory.StartNew(action, TaskCreationOptions.LongRunning);
 
