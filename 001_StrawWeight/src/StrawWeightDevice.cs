@@ -87,7 +87,7 @@ namespace StrawWeight
             VcgCommands.H2ControlCommands.TestWeightDisable = true;
 
             RaiseCommandInitializationComplete(this, EventArgs.Empty);
-            DiagnosticModule = new DiagnosticModule((IVCGDevice)this);
+            DiagnosticModule = new DiagnosticModule(this);
             AddModule(DiagnosticModule);
             DspTiltSettingsModule = new DspTiltSettingsModule(this, 58);
             AddModule(DspTiltSettingsModule);
@@ -312,7 +312,6 @@ namespace StrawWeight
         private void EvacLockMessageConfirmation(object sender, Tpdo1Command.ConfirmEventArgs e)
         {
             e.Handled = _evacLockEnabled;
-            return;
         }
 
         /// <summary>
@@ -554,18 +553,13 @@ namespace StrawWeight
 
         private void OnVCGCycleComplete(object sender, VCGCycleEventArgs e)
         {
-            int observer = e.Observer;
-            bool isFlush = e.IsFlush;
-            GrainMeasurementAggregator.AddCycleData(CycleTime, CurrentCycle, observer,
+            GrainMeasurementAggregator.AddCycleData(CycleTime, CurrentCycle, e.Observer,
                 Convert.ToInt32(CycleTimer.Elapsed.TotalMilliseconds));
         }
 
         private void OnVCGCycleStart(object sender, VCGCycleEventArgs e)
         {
-            int observer = e.Observer;
-            bool isFlush = e.IsFlush;
-            int cycle = CurrentCycle;
-            Logger.Info($"{Name} Starting cycle {cycle} on observer {observer} plot {CurrentPlot} flush: {isFlush}");
+            Logger.Info($"{Name} Starting cycle {CurrentCycle} on observer {e.Observer} plot {CurrentPlot} flush: {e.IsFlush}");
         }
 
         private void OnVCGPlotComplete(object sender, VCGCycleEventArgs e)
@@ -579,7 +573,7 @@ namespace StrawWeight
             {
                 if (!_awaitPlotDataTask.IsCompleted)
                 {
-                    Logger.Warn(($"{Name} Waiting for plot data to be received but VCG plot has completed."));
+                    Logger.Warn($"{Name} Waiting for plot data to be received but VCG plot has completed.");
                 }
 
                 // This blocks the event thread until the weight reading for this plot arrives, so
@@ -608,7 +602,6 @@ namespace StrawWeight
         {
             var observer = e.Observer;
 
-            bool isFlush = e.IsFlush;
             // When attached, or during a cycle request, HandleEnterPress has already incremented
             // CurrentPlot. Incrementing here as well would skip a plot number.
             if (!EnableOnAttach && !_evacLockEnabled) // if attached, it happens automatically on cycle complete
@@ -884,13 +877,13 @@ namespace StrawWeight
                 IsEnabling = true;
 
                 var sw = Stopwatch.StartNew();
-                Logger.Info(($"Enabling {Name} - {GrainGageType}"));
+                Logger.Info($"Enabling {Name} - {GrainGageType}");
 
                 VcgCommands.Heartbeat.SuppressHeartbeatTimeout = true;
                 //Keep these two separate in case the command processor is not created yet.
                 if (CommandProcessor != null)
                 {
-                    Logger.Debug(($"Activating commands through existing Command Processor."));
+                    Logger.Debug("Activating commands through existing Command Processor.");
                     CommandProcessor.ActivateCommands(CommandRegistry);
                     if (_createdCommandProcessor)
                     {
@@ -900,7 +893,7 @@ namespace StrawWeight
                 else
                 {
                     // Native enable device if there is no collector to handle commands
-                    Logger.Debug(($"Activating as a native device."));
+                    Logger.Debug("Activating as a native device.");
                     base.EnableDevice();
                 }
 
@@ -917,9 +910,9 @@ namespace StrawWeight
                     Logger.Warn("Skipping module validation");
                 }
 
-                Logger.Debug(($"Initializing as {GrainGageType}"));
+                Logger.Debug($"Initializing as {GrainGageType}");
                 Initialize();
-                Logger.Info(($"Enabled {Name} in {sw.ElapsedMilliseconds} ms"));
+                Logger.Info($"Enabled {Name} in {sw.ElapsedMilliseconds} ms");
             }
             finally
             {
@@ -1013,7 +1006,7 @@ namespace StrawWeight
         {
             DeviceCommandResult readGgTypeSdoResult = VcgCommands.SystemSettings.GrainGageType.Read();
 
-            if (global::ELBELIA.Devices.Commands.CommandHandler.Wait(readGgTypeSdoResult, true, 5000) !=
+            if (ELBELIA.Devices.Commands.CommandHandler.Wait(readGgTypeSdoResult, true, 5000) !=
                 CommandHandlerWaitResult.Succeeded)
             {
                 Logger.Error(
@@ -1030,7 +1023,7 @@ namespace StrawWeight
                 VcgCommands.SystemSettings.GrainGageType.SetValue(GrainGageType.StrawWeigher);
                 var sdoResult = VcgCommands.SystemSettings.GrainGageType.StorePropertyValue();
 
-                if (global::ELBELIA.Devices.Commands.CommandHandler.Wait(sdoResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
+                if (ELBELIA.Devices.Commands.CommandHandler.Wait(sdoResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
                 {
                     Logger.Error(
                         $"unable to Coerce module to Straw weight device. Ex:{sdoResult.Exception}");
@@ -1116,10 +1109,10 @@ namespace StrawWeight
                         else
                         {
                             Logger.Error("No Cycle Script calling manual cycle.");
-                            var initCmdResult = VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.CycleManual);
-                            if (global::ELBELIA.Devices.Commands.CommandHandler.Wait(initCmdResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
+                            var cycleCmdResult = VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.CycleManual);
+                            if (ELBELIA.Devices.Commands.CommandHandler.Wait(cycleCmdResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
                             {
-                                Logger.Error(initCmdResult.Exception.Message, initCmdResult.Exception);
+                                Logger.Error(cycleCmdResult.Exception.Message, cycleCmdResult.Exception);
                             }
                         }
                     }
@@ -1131,10 +1124,10 @@ namespace StrawWeight
                     // sent twice.
                     if (VcgCommands.H2StateInfo.FlushPending == false)
                     {
-                        var initCmdResult = VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.CycleManual);
-                        if (global::ELBELIA.Devices.Commands.CommandHandler.Wait(initCmdResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
+                        var cycleCmdResult = VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.CycleManual);
+                        if (ELBELIA.Devices.Commands.CommandHandler.Wait(cycleCmdResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
                         {
-                            Logger.Error(initCmdResult.Exception.Message, initCmdResult.Exception);
+                            Logger.Error(cycleCmdResult.Exception.Message, cycleCmdResult.Exception);
                             break;
                         }
                     }

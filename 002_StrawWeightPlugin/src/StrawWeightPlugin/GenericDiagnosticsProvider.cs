@@ -201,10 +201,10 @@ namespace StrawWeightPlugin
             {
                 if (_gg.IsGleanModeActive)
                 {
-                    DisplayName = DisplayName = ELBELIA.Alta.Properties.Resource.___Exit_Glean__;
+                    DisplayName = ELBELIA.Alta.Properties.Resource.___Exit_Glean__;
                     return;
                 }
-                DisplayName = DisplayName = ELBELIA.Alta.Properties.Resource.___Enter_Glean__;
+                DisplayName = ELBELIA.Alta.Properties.Resource.___Enter_Glean__;
             }
 
             private void OnGleanStarted(object sender, EventArgs e)
