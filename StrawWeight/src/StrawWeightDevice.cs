@@ -1006,7 +1006,7 @@ namespace StrawWeight
         {
             DeviceCommandResult readGgTypeSdoResult = VcgCommands.SystemSettings.GrainGageType.Read();
 
-            if (ELBELIA.Devices.Commands.CommandHandler.Wait(readGgTypeSdoResult, true, 5000) !=
+            if (CommandHandler.Wait(readGgTypeSdoResult, true, 5000) !=
                 CommandHandlerWaitResult.Succeeded)
             {
                 Logger.Error(
@@ -1023,7 +1023,7 @@ namespace StrawWeight
                 VcgCommands.SystemSettings.GrainGageType.SetValue(GrainGageType.StrawWeigher);
                 var sdoResult = VcgCommands.SystemSettings.GrainGageType.StorePropertyValue();
 
-                if (ELBELIA.Devices.Commands.CommandHandler.Wait(sdoResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
+                if (CommandHandler.Wait(sdoResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
                 {
                     Logger.Error(
                         $"unable to Coerce module to Straw weight device. Ex:{sdoResult.Exception}");
@@ -1109,8 +1109,8 @@ namespace StrawWeight
                         else
                         {
                             Logger.Error("No Cycle Script calling manual cycle.");
-                            var cycleCmdResult = VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.CycleManual);
-                            if (ELBELIA.Devices.Commands.CommandHandler.Wait(cycleCmdResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
+                            var cycleCmdResult = VcgCommands.H2ControlCommands.Send(Rpdo1Command.Commands.CycleManual);
+                            if (CommandHandler.Wait(cycleCmdResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
                             {
                                 Logger.Error(cycleCmdResult.Exception.Message, cycleCmdResult.Exception);
                             }
@@ -1124,8 +1124,8 @@ namespace StrawWeight
                     // sent twice.
                     if (VcgCommands.H2StateInfo.FlushPending == false)
                     {
-                        var cycleCmdResult = VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.CycleManual);
-                        if (ELBELIA.Devices.Commands.CommandHandler.Wait(cycleCmdResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
+                        var cycleCmdResult = VcgCommands.H2ControlCommands.Send(Rpdo1Command.Commands.CycleManual);
+                        if (CommandHandler.Wait(cycleCmdResult, true, 5000) != CommandHandlerWaitResult.Succeeded)
                         {
                             Logger.Error(cycleCmdResult.Exception.Message, cycleCmdResult.Exception);
                             break;
@@ -1186,8 +1186,8 @@ namespace StrawWeight
             VcgCommands.H2ControlCommands.MoistureDisable = true;
             VcgCommands.H2ControlCommands.TestWeightDisable = true;
             // Manual mode maps to GatewayCollectionManual, and Automatic maps to WeigherFlow.
-            var result = VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.EnterHarvest, (collectionMode == CollectionMode.Manual) ? GatewayCollectionMode.GatewayCollectionManual : GatewayCollectionMode.WeigherFlow);
-            var cmdResult = ELBELIA.Devices.Commands.CommandHandler.WaitOnResult(result, true, 10000);
+            var result = VcgCommands.H2ControlCommands.Send(Rpdo1Command.Commands.EnterHarvest, (collectionMode == CollectionMode.Manual) ? GatewayCollectionMode.GatewayCollectionManual : GatewayCollectionMode.WeigherFlow);
+            var cmdResult = CommandHandler.WaitOnResult(result, true, 10000);
 
             // Collection fails when the wait does not succeed, or when an exception came with an
             // unsuccessful completion.
@@ -1205,7 +1205,7 @@ namespace StrawWeight
         {
             Logger.InfoFormatted("Exiting collection mode {0}", collectionMode);
 
-            VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.ExitHarvestMode).Wait(true, 5000);
+            VcgCommands.H2ControlCommands.Send(Rpdo1Command.Commands.ExitHarvestMode).Wait(true, 5000);
             _plotTimer.Stop();
             // The plot count restarts at zero for each collection.
             CurrentPlot = 0;
@@ -1240,7 +1240,7 @@ namespace StrawWeight
             else
             {
                 Logger.Debug("Performing tare all command.");
-                VcgCommands.H2ControlCommands.Send(ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands.Tare).Wait(true, 15000);
+                VcgCommands.H2ControlCommands.Send(Rpdo1Command.Commands.Tare).Wait(true, 15000);
             }
 
             RaiseTared();
