@@ -94,7 +94,7 @@ namespace StrawWeight
             DspModule = new VCGHardwareModule(this, "DSP Module 2", 56);
             AddModule(DspModule);
             _vcgFirmwareInstaller = new VCGFirmwareInstaller(this, H2GrainGage.FirmwareVersionRequirement) { SupportActuatorModules = false };
-            _vcgFirmwareInstaller.AddSearchPath(System.IO.Path.Combine(DeviceRoot, @"..\..\Devices\HM800\Firmware\v7"));
+            _vcgFirmwareInstaller.AddSearchPath(Path.Combine(DeviceRoot, @"..\..\Devices\HM800\Firmware\v7"));
 
             RepetitiveWeightSupported = false;
 

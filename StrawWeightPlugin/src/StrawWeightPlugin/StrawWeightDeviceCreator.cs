@@ -28,8 +28,8 @@ namespace StrawWeightPlugin
         private PluginConfiguration _pluginConfiguration;
         private bool _invalidating;
         private bool _appendedGGName;
-        public StrawWeightPlugin.StrawWeightSettingsProvider SettingsProvider { get; private set; }
-        public StrawWeightPlugin.GenericDiagnosticsProvider DiagnosticsProvider { get; private set; }
+        public StrawWeightSettingsProvider SettingsProvider { get; private set; }
+        public GenericDiagnosticsProvider DiagnosticsProvider { get; private set; }
 
         public IEnableable CreatePlugin(PluginConfiguration configuration)
         {
@@ -118,7 +118,7 @@ namespace StrawWeightPlugin
                     // disabling clears the whole suffix.
                     if (TitleBarMessage.TitleBarPostfix == null)
                     {
-                        var parentDeviceField = typeof(StrawWeight.StrawWeightDevice).GetField("_parentDevice", BindingFlags.NonPublic | BindingFlags.Instance);
+                        var parentDeviceField = typeof(StrawWeightDevice).GetField("_parentDevice", BindingFlags.NonPublic | BindingFlags.Instance);
                         var gg = parentDeviceField?.GetValue(_device);
                         if (gg != null)
                         {
@@ -144,7 +144,7 @@ namespace StrawWeightPlugin
                         // Removes the last " - type" segment and keeps the prefix. The space
                         // before the dash stays, and a suffix with no dash makes Substring throw,
                         // which is only logged.
-                        TitleBarMessage.TitleBarPostfix = TitleBarMessage.TitleBarPostfix.Substring(0, TitleBarMessage.TitleBarPostfix.LastIndexOf("-", System.StringComparison.Ordinal));
+                        TitleBarMessage.TitleBarPostfix = TitleBarMessage.TitleBarPostfix.Substring(0, TitleBarMessage.TitleBarPostfix.LastIndexOf("-", StringComparison.Ordinal));
                     }
                 }
             }

@@ -7,7 +7,7 @@ namespace ELBELIA.Devices.Plugin.H2.Views {
             InitializeComponent();
         }
 
-        private void TextBox_TextChanged( object sender, System.Windows.Controls.TextChangedEventArgs e ) {
+        private void TextBox_TextChanged( object sender, TextChangedEventArgs e ) {
             TextBox textBox = ( TextBox ) sender;
 
             // Focusing first lets the caret and scroll position apply to the box the user sees, so
@@ -27,7 +27,7 @@ namespace ELBELIA.Devices.Plugin.H2.Views {
             // The view may be hosted without any enclosing ScrollViewer, in which case nothing is
             // changed.
             if ( parent != null ) {
-                parent.VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled;
+                parent.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
             }
         }
 
