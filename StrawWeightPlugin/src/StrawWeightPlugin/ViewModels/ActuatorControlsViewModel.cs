@@ -157,27 +157,27 @@ namespace StrawWeightPlugin.ViewModels
         /// <summary>
         /// Same rules as CanCloseActuator.
         /// </summary>
-        private bool CanOpenActuator(IActuator obj)
+        private bool CanOpenActuator(IActuator actuator)
         {
             if (_plotCollector != null && _plotCollector.IsCycling)
             {
                 return false;
             }
 
-            var vcgActuator = obj as IVCGActuator;
+            var vcgActuator = actuator as IVCGActuator;
             if (vcgActuator != null && vcgActuator.ActuatorType == ActuatorType.LvActStopper)
             {
                 return false;
             }
 
-            return obj != null && !obj.OpenPending && !obj.ClosePending;
+            return actuator != null && !actuator.OpenPending && !actuator.ClosePending;
         }
 
-        private void CloseActuator(IActuator obj)
+        private void CloseActuator(IActuator actuator)
         {
-            _plotCollector.Logger.InfoFormatted("Manual Close {0}", obj.Name);
-            var result = obj.Close(OnActuatorClosed);
-            StartCommandWatchdog(obj, result);
+            _plotCollector.Logger.InfoFormatted("Manual Close {0}", actuator.Name);
+            var result = actuator.Close(OnActuatorClosed);
+            StartCommandWatchdog(actuator, result);
         }
 
         /// <summary>
@@ -239,11 +239,11 @@ namespace StrawWeightPlugin.ViewModels
             Invalidate();
         }
 
-        private void OpenActuator(IActuator obj)
+        private void OpenActuator(IActuator actuator)
         {
-            _plotCollector.Logger.InfoFormatted("Manual Open {0}", obj.Name);
-            var result = obj.Open(OnActuatorOpened);
-            StartCommandWatchdog(obj, result);
+            _plotCollector.Logger.InfoFormatted("Manual Open {0}", actuator.Name);
+            var result = actuator.Open(OnActuatorOpened);
+            StartCommandWatchdog(actuator, result);
         }
 
         #endregion Methods
