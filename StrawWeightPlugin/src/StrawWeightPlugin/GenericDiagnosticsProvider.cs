@@ -307,7 +307,7 @@ namespace StrawWeightPlugin
             /// </summary>
             private async void PerformTare()
             {
-                _gg.Logger.Info($"Diagnostics Tare button clicked. Performing Tare.");
+                _gg.Logger.Info("Diagnostics Tare button clicked. Performing Tare.");
                 IsBusy = true;
 
                 var gateway = _gg as H2GrainGage;
