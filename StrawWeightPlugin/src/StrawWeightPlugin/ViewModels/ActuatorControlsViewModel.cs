@@ -190,8 +190,8 @@ namespace StrawWeightPlugin.ViewModels
                         {
                             // Blocks with -1 as the timeout argument until the command result is
                             // available.
-                            var command = CommandHandler.WaitOnResult(result, true, -1);
-                            if (command == CommandHandlerWaitResult.Succeeded && result.Exception == null)
+                            var waitResult = CommandHandler.WaitOnResult(result, true, -1);
+                            if (waitResult == CommandHandlerWaitResult.Succeeded && result.Exception == null)
                             {
                                 // The command reported success, but a pending flag left set means
                                 // the device never finished; the flag is cleared so the buttons
@@ -213,8 +213,8 @@ namespace StrawWeightPlugin.ViewModels
                             // Reached on any non-Succeeded result or on Succeeded with an exception;
                             // the reason shown is the exception message, else the wait result
                             // name.
-                            _plotCollector.Logger.Warn($"Actuator command failed: {command}", result.Exception);
-                            var reason = result.Exception?.Message ?? command.ToString();
+                            _plotCollector.Logger.Warn($"Actuator command failed: {waitResult}", result.Exception);
+                            var reason = result.Exception?.Message ?? waitResult.ToString();
                             ToastNotification.SendError(
                                 string.Format(Resource.ActuatorControlsViewModel_StartCommandWatchdog_Failed_to_actuate__0__ + "\n\n{1}", actuator.Name, reason),
                                 Resource.ActuatorControlsViewModel_StartCommandWatchdog_Actuator_Command_Failed);
