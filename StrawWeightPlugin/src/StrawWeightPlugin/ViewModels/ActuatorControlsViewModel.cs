@@ -229,12 +229,12 @@ namespace StrawWeightPlugin.ViewModels
         /// <summary>
         /// Completion callbacks only refresh state; failures are reported by the watchdog.
         /// </summary>
-        private void OnActuatorClosed(IDeviceCommandResult devicecommandresult)
+        private void OnActuatorClosed(IDeviceCommandResult deviceCommandResult)
         {
             Invalidate();
         }
 
-        private void OnActuatorOpened(IDeviceCommandResult devicecommandresult)
+        private void OnActuatorOpened(IDeviceCommandResult deviceCommandResult)
         {
             Invalidate();
         }
