@@ -118,16 +118,16 @@ namespace StrawWeightPlugin
 
             foreach (var cat in Diagnostics)
             {
-                var v = new List<DiagnosticViewProvider>();
+                var groupViews = new List<DiagnosticViewProvider>();
                 var actuators = _vcgDevice.Actuators.Where(actuator => actuator.Categories.Contains(cat.CategoryName)).ToList();
                 if (actuators.Count > 0)
                 {
-                    v.Add(new ActuatorDiagnosticsViewProvider(ViewFactory, _vcgDevice, actuators, ApplicationServices));
+                    groupViews.Add(new ActuatorDiagnosticsViewProvider(ViewFactory, _vcgDevice, actuators, ApplicationServices));
                 }
 
-                if (v.Count > 0)
+                if (groupViews.Count > 0)
                 {
-                    customGroupViews.Add(cat.CategoryName, v);
+                    customGroupViews.Add(cat.CategoryName, groupViews);
                 }
             }
             return customGroupViews;
