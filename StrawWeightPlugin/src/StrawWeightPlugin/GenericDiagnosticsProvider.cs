@@ -76,9 +76,9 @@ namespace StrawWeightPlugin
                 {
                     if (kvp.Value != null)
                     {
-                        foreach (var v in kvp.Value)
+                        foreach (var view in kvp.Value)
                         {
-                            v.Cleanup();
+                            view.Cleanup();
                         }
                     }
                 }
@@ -86,9 +86,9 @@ namespace StrawWeightPlugin
             _customGroupViews = null;
             if (_buttons != null)
             {
-                foreach (var b in _buttons)
+                foreach (var button in _buttons)
                 {
-                    b?.Cleanup();
+                    button?.Cleanup();
                 }
             }
             // The tare and glean buttons are also in _buttons, so they receive Cleanup a second
